@@ -15,6 +15,7 @@ using System.Xml.Linq;
 using Plugin.Sdk.Extensions;
 using LazyCache;
 using Newtonsoft.Json;
+using Plugin.App.Enums;
 using Plugin.App.Exceptions;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;

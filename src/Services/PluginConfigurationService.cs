@@ -17,6 +17,15 @@ namespace Plugin.App.Services
         private GeneralTerminalInfo _terminalInfo;
         private IOperationService _operationService;
 
+        public PluginConfigurationService(IPluginIntegrationService integrationService,
+                                          GeneralTerminalInfo terminalInfo,
+                                          IOperationService operationService)
+            : base(integrationService)
+        {
+            _terminalInfo = terminalInfo;
+            _operationService = operationService;
+        }
+
         /// <summary>
         /// Конфигурационный файл из облака
         /// </summary>
