@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Clients.General.HttpClient.Extensions;
 using Plugin.App.Interfaces;
+using Plugin.App.Models.Sync;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
 using Resto.Front.Api;
@@ -107,7 +108,7 @@ namespace Plugin.App.Processors
                     return result;
                 }
 
-                var couponNumber = _dataService.TryGetOrderExternalData("CouponExtData", order);
+                var couponNumber = _dataService.TryGetOrderExternalData("CouponExtData", order).ConvertTo<AddPositionResult>()?.CouponNumber;
                 if (!string.IsNullOrWhiteSpace(couponNumber))
                 {
                     _marketingService.RefundCoupon(couponNumber, order);

@@ -69,6 +69,39 @@ namespace Plugin.App.Services
 
         public void Start()
         {
+            // Кнопка сканирования купона на экране заказа
+            PluginContext.Integration.AddButtonOnOrderEditScreen("Coupon", x =>
+                                                                 {
+                                                                     try
+                                                                     {
+                                                                         ProcessScannerResult(_viewService.ShowScanWindow(), x.order, x.os);
+                                                                     }
+                                                                     catch (CancelOperationException c)
+                                                                     {
+                                                                         _logger.Information(c, "[{method}] User cancelled scan", nameof(Start));
+                                                                     }
+                                                                 })
+                         .DisposeWith(_disposables);
+
+            // Акции, которые запускают позиции заказа, для печати купона в чеке оплаты
+            PluginContext.Notifications.OrderChanged
+                         .Subscribe(order =>
+                                    {
+                                        try
+                                        {
+                                            var campaignIds = GetMarketingCampaign(order)?.Select(x => x.Id).ToJson();
+                                            if (campaignIds != _externalDataService.TryGetOrderExternalData("MarketingCampaignExtData", order))
+                                                _externalDataService.SetOrderExternalData("MarketingCampaignExtData", campaignIds, order);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            _logger.Error(e, "[{method}] Order campaigns failed", nameof(Start));
+                                        }
+                                    })
+                         .DisposeWith(_disposables);
+
+            PluginContext.Integration.AddButtonOnPluginsMenu("Coupon service", _viewService.ShowConfigurationWindow)
+                         .DisposeWith(_disposables);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@
  * with the host) and the resource service, and runs the plug-in; disposing it stops them all.
  */
 using System;
+using System.Linq;
 using System.Reactive.Disposables;
 using System.Reflection;
 using Autofac;
@@ -63,14 +64,25 @@ namespace Plugin.Sdk
         /// <summary>Registers the plug-in assembly's view models, configuration service, [Precreation] classes and resource service.</summary>
         public virtual ContainerBuilder PreBuild(ContainerBuilder builder, Assembly assembly)
         {
+            // Where WPF is missing (Mono) the views don't load; the other classes still register.
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(x => x != null).ToArray();
+            }
+
             // Windows own their view models: the container does not dispose them.
-            builder.RegisterAssemblyTypes(assembly).Where(t => t.Name.EndsWith("ViewModel")).AsSelf().ExternallyOwned();
-            builder.RegisterAssemblyTypes(assembly)
+            builder.RegisterTypes(types).Where(t => t.Name.EndsWith("ViewModel")).AsSelf().ExternallyOwned();
+            builder.RegisterTypes(types)
                    .Where(t => t.BaseType is { IsGenericType: true } &&
                                t.BaseType.GetGenericTypeDefinition() == typeof(RemoteConfigurationService<>))
                    .As(t => t.BaseType)
                    .SingleInstance();
-            builder.RegisterAssemblyTypes(assembly)
+            builder.RegisterTypes(types)
                    .Where(t => t.IsDefined(typeof(PrecreationAttribute), false))
                    .AsSelf()
                    .SingleInstance()
@@ -80,7 +92,7 @@ namespace Plugin.Sdk
                                     if (e.Instance is IChequeTaskProcessor processor)
                                         PluginContext.Integration.RegisterChequeTaskProcessor(processor).DisposeWith(_subscriptions);
                                 });
-            builder.RegisterAssemblyTypes(assembly).AssignableTo<ResourceService>().As<ResourceService>().SingleInstance().AutoActivate();
+            builder.RegisterTypes(types).AssignableTo<ResourceService>().As<ResourceService>().SingleInstance().AutoActivate();
             return builder;
         }
 

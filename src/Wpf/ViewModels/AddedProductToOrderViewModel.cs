@@ -233,6 +233,7 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 Dispatcher?.Invoke(() =>
                                    {
+                                       View.Close();
                                    });
             }
             catch (Exception ex)

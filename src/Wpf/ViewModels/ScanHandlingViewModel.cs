@@ -55,22 +55,17 @@ namespace Plugin.App.Wpf.ViewModels
         {
             _logger.Information("[{method}] scanned {code}", nameof(ScanHandle), code);
             _scanValue.Invoke(code);
-            Close();
-        }
-
-        private void Close()
-        {
-            if (View is null)
-                return;
             try
             {
-                Dispatcher.Invoke(() => View.Close());
+                Close();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, ex.Message);
             }
         }
+
+        private void Close() => Dispatcher?.Invoke(() => View.Close());
 
         public void Dispose() => _disposables.Dispose();
     }
