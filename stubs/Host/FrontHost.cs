@@ -165,6 +165,9 @@ namespace Host
 
         public IReadOnlyList<IChequeTaskProcessor> ChequeTaskProcessors => _chequeTaskProcessors;
 
+        /// <summary>The captions of the plug-in's buttons on the order screen and in the plug-ins menu.</summary>
+        public IReadOnlyList<string> Buttons => _orderButtons.Select(x => x.caption).Concat(_menuButtons.Select(x => x.caption)).ToList();
+
         /// <summary>The code held at the barcode reader: the next window that listens to the reader reads it.</summary>
         public string BarcodeAtReader { get; set; }
 

@@ -61,11 +61,9 @@ namespace Plugin.App.Wpf.ViewModels
 
         private void Close()
         {
-            if (View is null)
-                return;
             try
             {
-                Dispatcher.Invoke(() => View.Close());
+                Dispatcher?.BeginInvoke(new Action(() => View.Close()));
             }
             catch (Exception ex)
             {

@@ -55,17 +55,20 @@ namespace Plugin.App.Wpf.ViewModels
         {
             _logger.Information("[{method}] scanned {code}", nameof(ScanHandle), code);
             _scanValue.Invoke(code);
+            Close();
+        }
+
+        private void Close()
+        {
             try
             {
-                Close();
+                Dispatcher?.BeginInvoke(new Action(() => View.Close()));
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, ex.Message);
             }
         }
-
-        private void Close() => Dispatcher?.Invoke(() => View.Close());
 
         public void Dispose() => _disposables.Dispose();
     }

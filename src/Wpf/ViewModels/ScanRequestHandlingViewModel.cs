@@ -53,7 +53,7 @@ namespace Plugin.App.Wpf.ViewModels
         {
             try
             {
-                Dispatcher?.Invoke(() => View.Close());
+                Dispatcher?.BeginInvoke(new Action(() => View.Close()));
             }
             catch (Exception ex)
             {

@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Text;
+using Autofac;
+using Plugin.App.Enums;
+using Plugin.App.Extensions;
+using Plugin.App.Models.Client;
+using Plugin.App.Models.Sync;
+using Plugin.App.Wpf.ViewModels;
+using Plugin.Sdk.Wpf.ViewModels;
+using RabbitMQ.Client;
+using ReactiveUI;
+using Xunit;
+
+namespace Plugin.Tests
+{
+    [Collection("host")]
+    public class SyncServiceTests
+    {
+        [Fact]
+        public void Restart_restores_from_litedb_while_the_service_is_down_and_sends_queued_requests_once_it_is_back()
+        {
+            string dataFolder;
+            Coupon coupon;
+            using (var online = new TestHost().WaitForCampaigns())
+            {
+                dataFolder = online.DataFolder;
+                coupon = online.IssueCoupon(RefillService.CoffeeRefill);
+            }
+
+            string offlineNumber;
+            using (var offline = new TestHost(RefillService.DownAddress, dataFolder))
+            {
+                TestHost.WaitUntil(() => offline.Sync.MarketingCampaigns.Count == 5 && offline.Sync.Coupons.Any(x => x.Id == coupon.Id));
+
+                offlineNumber = offline.Sync.CreateCoupon(offline.Order("1001"), new[] { RefillService.CoffeeRefill });
+                Assert.StartsWith("CPN", offlineNumber);
+                Assert.DoesNotContain(offline.Sync.Coupons, x => x.Number == offlineNumber);
+
+                offline.Sync.UpdateCoupon(coupon.Id, 1, "7");
+                var used = offline.Sync.Coupons.Single(x => x.Id == coupon.Id);
+                Assert.Equal((CouponStatus.PartialyUsed, 1), (used.Status, used.UsageAmount));
+            }
+
+            using var back = new TestHost(RefillService.Address, dataFolder);
+            TestHost.WaitUntil(() => back.Sync.Coupons.Any(x => x.Number == offlineNumber && x.Status == CouponStatus.ACTIVE) &&
+                                     back.Sync.Coupons.Any(x => x.Id == coupon.Id && x.UsageAmount == 1 && x.Status == CouponStatus.ACTIVE),
+                                 40);
+        }
+
+        [Fact]
+        public void Campaign_messages_on_the_bus_create_update_and_delete_campaigns()
+        {
+            using var test = new TestHost().WaitForCampaigns();
+            TestHost.WaitUntil(() => test.Log.Contains("ConsumerOnRegistered"));
+            using var connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection();
+            using var channel = connection.CreateModel();
+            var campaign = new MarketingCampaign { Id = Guid.NewGuid(), Name = "Bus campaign", IsActive = true };
+
+            void Publish(SyncEvent @event)
+            {
+                var properties = channel.CreateBasicProperties();
+                properties.Type = "SyncExternalCommandMarketingCampaignResponse";
+                var message = new SyncExternalCommand<MarketingCampaign> { Event = @event, Entity = campaign }.ToJson();
+                channel.BasicPublish("marketing.events", $"route.id.{test.Host.GetHostTerminal().DepartmentId}", properties, Encoding.UTF8.GetBytes(message));
+            }
+
+            Publish(SyncEvent.Create);
+            TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.Any(x => x.Name == "Bus campaign"));
+
+            campaign.Name = "Bus campaign, renamed";
+            Publish(SyncEvent.Update);
+            TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.Any(x => x.Name == "Bus campaign, renamed"));
+
+            Publish(SyncEvent.Delete);
+            TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.All(x => x.Id != campaign.Id));
+        }
+
+        [Fact]
+        public void Configuration_window_saves_the_service_address_and_sync_picks_it_up()
+        {
+            using var test = new TestHost(RefillService.DownAddress);
+            Assert.Empty(test.Sync.MarketingCampaigns);
+            var window = test.EntryPoint.Container.Resolve<ConfigurationPluginViewModel>(new TypedParameter(typeof(IScreen), new AppRouterScreen()));
+            Assert.Equal(RefillService.DownAddress, window.Address);
+
+            window.Address = RefillService.Address;
+            window.ApplyCommand.Execute().Subscribe();
+
+            Assert.Contains(RefillService.Address, System.IO.File.ReadAllText(System.IO.Path.Combine(test.DataFolder, "coupon_service_conf.json")));
+            test.WaitForCampaigns();
+        }
+    }
+}
