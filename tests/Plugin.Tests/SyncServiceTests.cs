@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
@@ -8,6 +9,7 @@ using Plugin.App.Extensions;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Plugin.App.Wpf.ViewModels;
+using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.ViewModels;
 using RabbitMQ.Client;
 using ReactiveUI;
@@ -78,6 +80,20 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void Without_a_configuration_file_the_default_configuration_comes_from_the_terminal()
+        {
+            using var test = new TestHost();
+            File.Delete(Path.Combine(test.DataFolder, "coupon_service_conf.json"));
+
+            var configuration = test.EntryPoint.Container.Resolve<RemoteConfigurationService<PluginConfiguration>>().Get();
+
+            var terminal = test.Host.GetHostTerminal();
+            Assert.Equal("https://refill-service.example", configuration.HostName);
+            Assert.Equal((terminal.DepartmentId.Value, terminal.TerminalsGroupId, terminal.Id),
+                         (configuration.SalePointId, configuration.TerminalGroupId, configuration.TerminalId));
+        }
+
+        [Fact]
         public void Configuration_window_saves_the_service_address_and_sync_picks_it_up()
         {
             using var test = new TestHost(RefillService.DownAddress);
@@ -88,7 +104,7 @@ namespace Plugin.Tests
             window.Address = RefillService.Address;
             window.ApplyCommand.Execute().Subscribe();
 
-            Assert.Contains(RefillService.Address, System.IO.File.ReadAllText(System.IO.Path.Combine(test.DataFolder, "coupon_service_conf.json")));
+            Assert.Contains(RefillService.Address, File.ReadAllText(Path.Combine(test.DataFolder, "coupon_service_conf.json")));
             test.WaitForCampaigns();
         }
     }

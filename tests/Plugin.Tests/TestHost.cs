@@ -133,8 +133,21 @@ namespace Plugin.Tests
 
         public static void WaitUntil(Func<bool> condition, int seconds = 20)
         {
+            // The plug-in changes its collections on other threads: a read that meets a change is tried again.
+            bool Holds()
+            {
+                try
+                {
+                    return condition();
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            }
+
             var stopwatch = Stopwatch.StartNew();
-            while (!condition())
+            while (!Holds())
             {
                 Assert.True(stopwatch.Elapsed.TotalSeconds < seconds, "timed out");
                 Thread.Sleep(100);
