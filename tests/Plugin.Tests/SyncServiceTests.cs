@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
+using System.Threading;
 using Autofac;
 using Plugin.App.Enums;
 using Plugin.App.Extensions;
+using Plugin.App.Interfaces;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Plugin.App.Wpf.ViewModels;
@@ -49,6 +51,19 @@ namespace Plugin.Tests
             TestHost.WaitUntil(() => back.Sync.Coupons.Any(x => x.Number == offlineNumber && x.Status == CouponStatus.ACTIVE) &&
                                      back.Sync.Coupons.Any(x => x.Id == coupon.Id && x.UsageAmount == 1 && x.Status == CouponStatus.ACTIVE),
                                  40);
+        }
+
+        [Fact]
+        public void Coupon_service_client_renews_its_token_when_its_life_time_runs_out()
+        {
+            using var shortTokens = new RefillService(5081, 1);
+            using var test = new TestHost("http://127.0.0.1:5081").WaitForCampaigns();
+            var client = test.EntryPoint.Container.Resolve<IClientCouponService>();
+            Assert.NotEmpty(client.GetMarketingCampaigns().Result);
+
+            Thread.Sleep(1500);
+
+            Assert.NotEmpty(client.GetMarketingCampaigns().Result);
         }
 
         [Fact]

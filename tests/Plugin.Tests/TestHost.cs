@@ -32,13 +32,18 @@ namespace Plugin.Tests
         private readonly Process _process;
 
         public RefillService()
+            : this(5080, 3600)
+        {
+        }
+
+        internal RefillService(int port, int tokenLifetime)
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Plugin.sln")))
                 root = Path.GetDirectoryName(root);
             var folder = Path.Combine(root, "stubs", "RefillService");
             var dll = Directory.GetFiles(Path.Combine(folder, "bin"), "RefillService.dll", SearchOption.AllDirectories).First();
-            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Address} --campaigns \"{Path.Combine(folder, "campaigns.json")}\"")
+            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port} --token-lifetime {tokenLifetime} --campaigns \"{Path.Combine(folder, "campaigns.json")}\"")
                         {
                             UseShellExecute = false
                         };
@@ -48,7 +53,7 @@ namespace Plugin.Tests
                                {
                                    try
                                    {
-                                       using var client = new TcpClient("127.0.0.1", 5080);
+                                       using var client = new TcpClient("127.0.0.1", port);
                                        return true;
                                    }
                                    catch (SocketException)
