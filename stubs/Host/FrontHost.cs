@@ -82,7 +82,6 @@ namespace Host
 
     internal class Credentials : ICredentials
     {
-        public string Pin { get; set; }
     }
 
     internal class Device : ICashRegisterInfo, IViewManager
@@ -216,7 +215,7 @@ namespace Host
 
         public ITerminal GetHostTerminal() => _terminal;
 
-        public ICredentials AuthenticateByPin(string pin) => new Credentials { Pin = pin };
+        public ICredentials AuthenticateByPin(string pin) => new Credentials();
 
         public IReadOnlyList<IProduct> GetAllProducts() => Products;
 

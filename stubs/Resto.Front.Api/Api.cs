@@ -97,9 +97,9 @@ namespace Resto.Front.Api.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public PluginLicenseModuleIdAttribute(int moduleId) => ModuleId = moduleId;
-
-        public int ModuleId { get; }
+        public PluginLicenseModuleIdAttribute(int moduleId)
+        {
+        }
     }
 }
 
@@ -164,9 +164,7 @@ namespace Resto.Front.Api.Data.Orders
 
     public enum OrderItemCourse
     {
-        NotSet,
-        Vip,
-        Main
+        NotSet
     }
 
     public interface IOrder : IEntity
