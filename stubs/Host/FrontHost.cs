@@ -255,24 +255,19 @@ namespace Host
 
         public string GetDataStorageDirectoryPath() => _dataFolder;
 
-        public IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os)> callback)
-        {
-            var button = (caption, callback);
-            _orderButtons.Add(button);
-            return Disposable.Create(() => _orderButtons.Remove(button));
-        }
+        public IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os)> callback) =>
+            AddUntilDisposed(_orderButtons, (caption, callback));
 
-        public IDisposable AddButtonOnPluginsMenu(string caption, Action callback)
-        {
-            var button = (caption, callback);
-            _menuButtons.Add(button);
-            return Disposable.Create(() => _menuButtons.Remove(button));
-        }
+        public IDisposable AddButtonOnPluginsMenu(string caption, Action callback) =>
+            AddUntilDisposed(_menuButtons, (caption, callback));
 
-        public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor)
+        public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor) =>
+            AddUntilDisposed(_chequeTaskProcessors, processor);
+
+        private static IDisposable AddUntilDisposed<T>(List<T> list, T item)
         {
-            _chequeTaskProcessors.Add(processor);
-            return Disposable.Create(() => _chequeTaskProcessors.Remove(processor));
+            list.Add(item);
+            return Disposable.Create(() => list.Remove(item));
         }
 
         public void Info(string message) => Write("INF", message);
