@@ -70,23 +70,24 @@ namespace Plugin.App.Services
         public void Start()
         {
             // Кнопка сканирования купона на экране заказа
-            PluginContext.Integration.AddButtonOnOrderEditScreen("Coupon", x =>
-                                                                 {
-                                                                     try
-                                                                     {
-                                                                         ProcessScannerResult(_viewService.ShowScanWindow(), x.order, x.os);
-                                                                     }
-                                                                     catch (CancelOperationException c)
-                                                                     {
-                                                                         _logger.Information(c, "[{method}] User cancelled scan", nameof(Start));
-                                                                     }
-                                                                 })
+            PluginContext.Operations.AddButtonToOrderEditScreen("Coupon", x =>
+                                                                {
+                                                                    try
+                                                                    {
+                                                                        ProcessScannerResult(_viewService.ShowScanWindow(), x.order, x.os);
+                                                                    }
+                                                                    catch (CancelOperationException c)
+                                                                    {
+                                                                        _logger.Information(c, "[{method}] User cancelled scan", nameof(Start));
+                                                                    }
+                                                                })
                          .DisposeWith(_disposables);
 
             // Акции, которые запускают позиции заказа, для печати купона в чеке оплаты
             PluginContext.Notifications.OrderChanged
-                         .Subscribe(order =>
+                         .Subscribe(args =>
                                     {
+                                        var order = args.Entity;
                                         try
                                         {
                                             var campaignIds = GetMarketingCampaign(order)?.Select(x => x.Id).ToJson();
@@ -100,7 +101,7 @@ namespace Plugin.App.Services
                                     })
                          .DisposeWith(_disposables);
 
-            PluginContext.Integration.AddButtonOnPluginsMenu("Coupon service", _viewService.ShowConfigurationWindow)
+            PluginContext.Operations.AddButtonToPluginsMenu("Coupon service", _ => _viewService.ShowConfigurationWindow())
                          .DisposeWith(_disposables);
         }
 

@@ -9,12 +9,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
@@ -84,7 +84,7 @@ namespace Host
     {
     }
 
-    internal class Device : ICashRegisterInfo, IViewManager
+    internal class Device : ICashRegisterInfo, IViewManager, IReceiptPrinter
     {
     }
 
@@ -125,15 +125,21 @@ namespace Host
             Change(order, x => x.ExternalData[key] = value);
     }
 
-    public class FrontHost : IOperationService, INotificationService, IIntegrationService, ILog
+    public class FrontHost : IOperationService, INotificationService, IIntegrationService, ILog,
+                             IHandledNotification<(string barcode, IOrder order, IOperationService os, IViewManager vm)>
     {
-        private readonly Subject<IOrder> _orderChanged = new Subject<IOrder>();
+        private readonly Subject<EntityChangedEventArgs<IOrder>> _orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
         private readonly Terminal _terminal;
         private readonly string _dataFolder;
         private readonly object _sync = new object();
-        private readonly List<(string caption, Action<(IOrder order, IOperationService os)> callback)> _orderButtons =
-            new List<(string, Action<(IOrder, IOperationService)>)>();
-        private readonly List<(string caption, Action callback)> _menuButtons = new List<(string, Action)>();
+        private readonly List<(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback)> _orderButtons =
+            new List<(string, Action<(IOrder, IOperationService, IViewManager)>)>();
+        private readonly List<(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback)> _menuButtons =
+            new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
+        private readonly List<Func<(string barcode, IOrder order, IOperationService os, IViewManager vm), bool>> _barcodeHandlers =
+            new List<Func<(string, IOrder, IOperationService, IViewManager), bool>>();
+        private readonly Device _device = new Device();
+        private Order _orderOnScreen;
         private readonly List<IChequeTaskProcessor> _chequeTaskProcessors = new List<IChequeTaskProcessor>();
         private readonly TextWriter _log;
 
@@ -167,7 +173,7 @@ namespace Host
         /// <summary>The captions of the plug-in's buttons on the order screen and in the plug-ins menu.</summary>
         public IReadOnlyList<string> Buttons => _orderButtons.Select(x => x.caption).Concat(_menuButtons.Select(x => x.caption)).ToList();
 
-        /// <summary>The code held at the barcode reader: the next window that listens to the reader reads it.</summary>
+        /// <summary>The code held at the barcode reader: it is read as soon as a handler listens to the reader.</summary>
         public string BarcodeAtReader { get; set; }
 
         public Order NewOrder()
@@ -187,23 +193,27 @@ namespace Host
 
         public void PressOrderButton(Order order)
         {
+            _orderOnScreen = order;
             foreach (var button in _orderButtons.ToList())
-                button.callback((order, this));
+                button.callback((order, this, _device));
         }
 
         public void PressMenuButton()
         {
             foreach (var button in _menuButtons.ToList())
-                button.callback();
+                button.callback((_device, _device));
         }
+
+        /// <summary>Hands a code read on the order edit screen to the handlers until one takes it.</summary>
+        public bool ScanBarcode(string code) =>
+            _barcodeHandlers.ToList().Any(handler => handler((code, _orderOnScreen, this, _device)));
 
         /// <summary>Runs the cheque task processors for the order's payment or refund and returns what they print after the cheque.</summary>
         public List<XElement> PrintCheque(Order order, bool isRefund)
         {
             var task = new ChequeTask { OrderId = order.Id, IsRefund = isRefund };
-            var device = new Device();
             var afterCheque = _chequeTaskProcessors.ToList()
-                                                   .Select(x => x.BeforeDoCheckAction(task, device, new CashRegisterChequeExtensions(), device))
+                                                   .Select(x => x.BeforeDoCheckAction(task, _device, new CashRegisterChequeExtensions(), _device))
                                                    .SelectMany(x => x.AfterCheque ?? new List<Resto.Front.Api.Data.Print.Document>())
                                                    .Select(x => x.Markup)
                                                    .ToList();
@@ -240,25 +250,29 @@ namespace Host
                 changed = changes.Select(x => x.order).Distinct().ToList();
             }
 
-            changed.ForEach(_orderChanged.OnNext);
+            changed.ForEach(x => _orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(x)));
         }
 
-        public IObservable<IOrder> OrderChanged => _orderChanged;
+        public IObservable<EntityChangedEventArgs<IOrder>> OrderChanged => _orderChanged;
 
-        public IObservable<string> BarcodeScanned =>
-            Observable.Defer(() =>
-                             {
-                                 var code = BarcodeAtReader;
-                                 BarcodeAtReader = null;
-                                 return code is null ? Observable.Never<string>() : Observable.Return(code);
-                             });
+        public IHandledNotification<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned => this;
+
+        public IDisposable Subscribe(Func<(string barcode, IOrder order, IOperationService os, IViewManager vm), bool> handler)
+        {
+            var subscription = AddUntilDisposed(_barcodeHandlers, handler);
+            var code = BarcodeAtReader;
+            BarcodeAtReader = null;
+            if (code != null)
+                ScanBarcode(code);
+            return subscription;
+        }
 
         public string GetDataStorageDirectoryPath() => _dataFolder;
 
-        public IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os)> callback) =>
+        public IDisposable AddButtonToOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback) =>
             AddUntilDisposed(_orderButtons, (caption, callback));
 
-        public IDisposable AddButtonOnPluginsMenu(string caption, Action callback) =>
+        public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback) =>
             AddUntilDisposed(_menuButtons, (caption, callback));
 
         public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor) =>

@@ -90,7 +90,7 @@ namespace Plugin.Sdk
                    .OnActivated(e =>
                                 {
                                     if (e.Instance is IChequeTaskProcessor processor)
-                                        PluginContext.Integration.RegisterChequeTaskProcessor(processor).DisposeWith(_subscriptions);
+                                        PluginContext.Operations.RegisterChequeTaskProcessor(processor).DisposeWith(_subscriptions);
                                 });
             builder.RegisterTypes(types).AssignableTo<ResourceService>().As<ResourceService>().SingleInstance().AutoActivate();
             return builder;

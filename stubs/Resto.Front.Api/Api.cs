@@ -6,10 +6,12 @@
 using System;
 using System.Collections.Generic;
 using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
+using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api
 {
@@ -53,6 +55,12 @@ namespace Resto.Front.Api
         IEditSession CreateEditSession();
 
         void SubmitChanges(IEditSession session, ICredentials credentials);
+
+        IDisposable AddButtonToOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback);
+
+        IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback);
+
+        IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor);
     }
 
     /// <summary>Order changes collected and applied together by IOperationService.SubmitChanges.</summary>
@@ -74,21 +82,24 @@ namespace Resto.Front.Api
 
     public interface INotificationService
     {
-        IObservable<IOrder> OrderChanged { get; }
+        IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
 
-        /// <summary>Codes read by the terminal's barcode scanner.</summary>
-        IObservable<string> BarcodeScanned { get; }
+        /// <summary>Codes read by the barcode scanner on the order edit screen that the host itself does not know.</summary>
+        IHandledNotification<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned { get; }
+    }
+
+    /// <summary>
+    /// A notification whose handlers answer whether they took it; the host stops at the first that does.
+    /// The host API's own name of this type was not at hand: the plug-in does not name it.
+    /// </summary>
+    public interface IHandledNotification<T>
+    {
+        IDisposable Subscribe(Func<T, bool> handler);
     }
 
     public interface IIntegrationService
     {
         string GetDataStorageDirectoryPath();
-
-        IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os)> callback);
-
-        IDisposable AddButtonOnPluginsMenu(string caption, Action callback);
-
-        IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor);
     }
 }
 
@@ -108,6 +119,13 @@ namespace Resto.Front.Api.Data.Common
     public interface IEntity
     {
         Guid Id { get; }
+    }
+
+    public class EntityChangedEventArgs<T>
+    {
+        public EntityChangedEventArgs(T entity) => Entity = entity;
+
+        public T Entity { get; }
     }
 }
 
@@ -260,6 +278,10 @@ namespace Resto.Front.Api.Data.Device.Tasks
 namespace Resto.Front.Api.UI
 {
     public interface IViewManager
+    {
+    }
+
+    public interface IReceiptPrinter
     {
     }
 }

@@ -20,6 +20,7 @@ namespace Plugin.Tests
 
             Assert.Equal($"{{\"coupon\":\"{coupon.Number}\",\"items_qty\":0}}", order.ExternalData["refill_data"]);
             Assert.Contains($"\"CouponNumber\":\"{coupon.Number}\"", order.ExternalData["CouponExtData"]);
+            Assert.False(test.Host.ScanBarcode("cpn::" + coupon.Number));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Linq;
 using Plugin.App.Extensions;
 using Plugin.App.Models.Sync;
@@ -35,7 +37,9 @@ namespace Plugin.Tests
             var block = Assert.Single(test.Host.PrintCheque(order, false));
 
             Assert.Equal("center", block.Name.LocalName);
-            Assert.StartsWith("Free coffee refill until ", block.Element("wrap").Value);
+            var until = block.Element("wrap").Value.Substring("Free coffee refill until ".Length);
+            Assert.InRange(DateTime.ParseExact(until, "dd-MM-yyyy HH:mm", CultureInfo.CurrentCulture),
+                           DateTime.Now.AddDays(1).AddMinutes(-2), DateTime.Now.AddDays(1));
             var number = block.Element("qrcode").Value.Substring("cpn::".Length);
             var coupon = test.Sync.Coupons.Single(x => x.Number == number);
             Assert.Equal(2, coupon.AvailableUsageAmount);

@@ -16,6 +16,7 @@ namespace Plugin.App.Wpf.ViewModels
     {
         private readonly Action<Exception>           _onError;
         private readonly Action<string>              _scanValue;
+        private readonly SerialDisposable            _scanSubscription = new SerialDisposable();
         public ReactiveCommand<Unit, Unit>           CloseCommand   { get; set; }
 
         public ScanHandlingViewModel(IScreen screen, ILogger logger, Action<Exception> onError, Action<string> scanValue)
@@ -26,6 +27,7 @@ namespace Plugin.App.Wpf.ViewModels
 
             CloseCommand = ReactiveCommand.Create(() =>
                                                   {
+                                                      _scanSubscription.Dispose();
                                                       _onError.Invoke(new CancelOperationException("User closed coupon scan"));
                                                       Close();
                                                   })
@@ -35,17 +37,22 @@ namespace Plugin.App.Wpf.ViewModels
                         .Subscribe(ex => Logger?.Error(ex, "[{view}] failed execute command", nameof(ScanHandlingViewModel)))
                         .DisposeWith(Disposables);
 
-            PluginContext.Notifications.BarcodeScanned
-                         .Take(1)
-                         .Subscribe(ScanHandle)
-                         .DisposeWith(Disposables);
+            // Код сканера принимается, пока окно открыто
+            _scanSubscription.DisposeWith(Disposables);
+            _scanSubscription.Disposable = PluginContext.Notifications.OrderEditBarcodeScanned
+                                                        .Subscribe(x => ScanHandle(x.barcode));
         }
 
-        private void ScanHandle(string code)
+        /// <summary>Берёт первый считанный код; следующие остаются хосту</summary>
+        private bool ScanHandle(string code)
         {
+            if (_scanSubscription.IsDisposed)
+                return false;
+            _scanSubscription.Dispose();
             Logger.Information("[{method}] scanned {code}", nameof(ScanHandle), code);
             _scanValue.Invoke(code);
             Close();
+            return true;
         }
     }
 }
