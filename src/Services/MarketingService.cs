@@ -353,7 +353,7 @@ namespace Plugin.App.Services
                     return false;
                 }
 
-                scanValue = scanValue.TrimStart("cpn::".ToCharArray());
+                scanValue = scanValue.Substring("cpn::".Length);
 
                 var coupon = GetCoupon(scanValue);
 
@@ -523,9 +523,9 @@ namespace Plugin.App.Services
             var positionList = new Dictionary<string, int>(position);
             var results = new List<MarketingCampaign>();
 
-            // Newest campaigns are tried first and claim order items before older ones. The
-            // IsActive flag is not checked here, only in the other lookups.
-            foreach (var marketingCampaign in _syncService.MarketingCampaigns.OrderByDescending(x => x.CreateAt))
+            // Newest active campaigns are tried first and claim order items before older ones;
+            // inactive ones claim nothing.
+            foreach (var marketingCampaign in _syncService.MarketingCampaigns.Where(x => x.IsActive).OrderByDescending(x => x.CreateAt))
             {
                 var isValidMarketCampaign = true;
                 // A campaign qualifies only if every trigger SKU still has at least the required

@@ -47,6 +47,7 @@ namespace Plugin.App.Services
 
         public ReadOnlyObservableCollection<MarketingCampaign> MarketingCampaigns => _marketingCampaigns;
         private readonly CompositeDisposable _disposables = new CompositeDisposable();
+        private readonly SerialDisposable _errorQueueTimer = new SerialDisposable();
         private readonly string _exchangeName = "marketing.events";
         private readonly string _exchangeType = "topic";
         private readonly string _salePointRoutingKey = "route.id.{0}";
@@ -64,6 +65,7 @@ namespace Plugin.App.Services
             
             // configuration observable
             configurationService.Changed.Throttle(1.Seconds()).Subscribe(ChangeConfigurationPlugin).DisposeWith(_disposables);
+            _errorQueueTimer.DisposeWith(_disposables);
 
             // coupon observable
             _couponsSourceCache
@@ -100,7 +102,7 @@ namespace Plugin.App.Services
                     _rabbitMqConnection.CallbackException -= CallbackException;
                 }
 
-                _channel?.Close();
+                _channel?.Abort();
                 if (_rabbitMqConnection?.IsOpen == true)
                 {
                     _rabbitMqConnection?.Close();
@@ -152,10 +154,10 @@ namespace Plugin.App.Services
         
         private void ErrorQueueCollectionHandle(TimeSpan period)
         {
-            Observable
+            // A restart replaces the timer, so one timer drains the queue.
+            _errorQueueTimer.Disposable = Observable
                 .Interval(period)
-                .Subscribe(SendErrorEvent, ex => _logger.WithoutSentry().Error(ex, "[{method}] Send error event stream failed", nameof(ErrorQueueCollectionHandle)))
-                .DisposeWith(_disposables);
+                .Subscribe(SendErrorEvent, ex => _logger.WithoutSentry().Error(ex, "[{method}] Send error event stream failed", nameof(ErrorQueueCollectionHandle)));
         }
         
         private void SendErrorEvent(long l)
@@ -319,7 +321,8 @@ namespace Plugin.App.Services
             _marketingCampaignSourceCache.AddOrUpdate(campaigns);
 
             var qcQueue = _db.Queue.FindAll();
-            foreach (var item in qcQueue.OrderBy(x => x.CreatedAt))
+            // Items still waiting from an earlier start are not queued twice.
+            foreach (var item in qcQueue.Where(x => _errorQueue.All(q => q.Id != x.Id)).OrderBy(x => x.CreatedAt))
             {
                 _errorQueue.Enqueue(item);
             }
@@ -336,7 +339,15 @@ namespace Plugin.App.Services
                 Observable.StartAsync(async () =>
                 {
                     var ts = 30.Seconds();
-                    ConnectToMq();
+                    try
+                    {
+                        ConnectToMq();
+                    }
+                    catch (Exception e)
+                    {
+                        // Without the bus, coupons and campaigns are still loaded below.
+                        _logger.Error(e, "[{method}] RabbitMQ {server} connection failed", nameof(ConnectToMq), _pluginConfiguration.MessageBusAddress);
+                    }
 
                     await Policy
                         .Handle<Exception>()
@@ -489,8 +500,8 @@ namespace Plugin.App.Services
                 _consumer.Received -= ConsumerOnReceived;
             }
 
-            _channel?.Close();
-            _rabbitMqConnection?.Close();
+            _channel?.Abort();
+            _rabbitMqConnection?.Abort();
             _disposables.Dispose();
         }
     }

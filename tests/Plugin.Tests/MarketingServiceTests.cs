@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Host;
 using Plugin.App.Enums;
+using Plugin.App.Models.Client;
 using Xunit;
 
 namespace Plugin.Tests
@@ -55,6 +58,17 @@ namespace Plugin.Tests
             Assert.Equal(new[] { "Coffee lover" }, Campaigns(2));
             Assert.Equal(new[] { "Coffee lover", "Coffee refill" }, Campaigns(3));
             Assert.Null(test.Marketing.GetMarketingCampaign(test.Order("2001")));
+
+            // A newer inactive campaign with the same trigger claims nothing.
+            test.PublishCampaign(SyncEvent.Create, new MarketingCampaign
+                                                   {
+                                                       Id = Guid.NewGuid(),
+                                                       Name = "Coffee, inactive",
+                                                       TriggerPosition = new Dictionary<string, int> { ["1001"] = 1 },
+                                                       CreateAt = DateTimeOffset.UtcNow
+                                                   });
+            TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.Any(x => x.Name == "Coffee, inactive"));
+            Assert.Equal(new[] { "Coffee refill" }, Campaigns(1));
         }
 
         [Fact]

@@ -2,18 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
-using System.Text;
 using System.Threading;
 using Autofac;
 using Plugin.App.Enums;
-using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Client;
-using Plugin.App.Models.Sync;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.ViewModels;
-using RabbitMQ.Client;
 using ReactiveUI;
 using Xunit;
 
@@ -48,9 +44,21 @@ namespace Plugin.Tests
             }
 
             using var back = new TestHost(RefillService.Address, dataFolder);
+            // A configuration change while the requests wait does not queue them twice.
+            var configuration = back.EntryPoint.Container.Resolve<RemoteConfigurationService<PluginConfiguration>>();
+            configuration.Save(configuration.Get());
             TestHost.WaitUntil(() => back.Sync.Coupons.Any(x => x.Number == offlineNumber && x.Status == CouponStatus.ACTIVE) &&
                                      back.Sync.Coupons.Any(x => x.Id == coupon.Id && x.UsageAmount == 1 && x.Status == CouponStatus.ACTIVE),
                                  40);
+            Thread.Sleep(11000); // a request queued twice would go out again one 10 s tick later
+            Assert.Single(back.Sync.Coupons, x => x.Number == offlineNumber);
+        }
+
+        [Fact]
+        public void Coupons_and_campaigns_load_while_the_message_bus_is_down()
+        {
+            using var test = new TestHost(busPort: 5673).WaitForCampaigns();
+            Assert.Contains("connection failed", test.Log);
         }
 
         [Fact]
@@ -70,27 +78,16 @@ namespace Plugin.Tests
         public void Campaign_messages_on_the_bus_create_update_and_delete_campaigns()
         {
             using var test = new TestHost().WaitForCampaigns();
-            TestHost.WaitUntil(() => test.Log.Contains("ConsumerOnRegistered"));
-            using var connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection();
-            using var channel = connection.CreateModel();
             var campaign = new MarketingCampaign { Id = Guid.NewGuid(), Name = "Bus campaign", IsActive = true };
 
-            void Publish(SyncEvent @event)
-            {
-                var properties = channel.CreateBasicProperties();
-                properties.Type = "SyncExternalCommandMarketingCampaignResponse";
-                var message = new SyncExternalCommand<MarketingCampaign> { Event = @event, Entity = campaign }.ToJson();
-                channel.BasicPublish("marketing.events", $"route.id.{test.Host.GetHostTerminal().DepartmentId}", properties, Encoding.UTF8.GetBytes(message));
-            }
-
-            Publish(SyncEvent.Create);
+            test.PublishCampaign(SyncEvent.Create, campaign);
             TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.Any(x => x.Name == "Bus campaign"));
 
             campaign.Name = "Bus campaign, renamed";
-            Publish(SyncEvent.Update);
+            test.PublishCampaign(SyncEvent.Update, campaign);
             TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.Any(x => x.Name == "Bus campaign, renamed"));
 
-            Publish(SyncEvent.Delete);
+            test.PublishCampaign(SyncEvent.Delete, campaign);
             TestHost.WaitUntil(() => test.Sync.MarketingCampaigns.All(x => x.Id != campaign.Id));
         }
 

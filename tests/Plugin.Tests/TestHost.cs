@@ -3,12 +3,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Autofac;
 using Host;
+using Plugin.App.Enums;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Client;
+using Plugin.App.Models.Sync;
+using RabbitMQ.Client;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -72,7 +76,7 @@ namespace Plugin.Tests
         private readonly StringWriter _text = new StringWriter();
         private readonly TextWriter _log;
 
-        public TestHost(string address = RefillService.Address, string dataFolder = null)
+        public TestHost(string address = RefillService.Address, string dataFolder = null, int busPort = 5672)
         {
             _log = TextWriter.Synchronized(_text);
             DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "plugin-tests", Guid.NewGuid().ToString("N"));
@@ -83,7 +87,7 @@ namespace Plugin.Tests
                               {
                                   HostName = address,
                                   MessageBusAddress = "127.0.0.1",
-                                  MessageBusPort = 5672,
+                                  MessageBusPort = busPort,
                                   MessageBusLogin = "guest",
                                   MessageBusPassword = "guest",
                                   SalePointId = terminal.DepartmentId.Value,
@@ -134,6 +138,18 @@ namespace Plugin.Tests
                 Host.AddProduct(order, trigger.Key, trigger.Value);
             var number = Sync.CreateCoupon(order, new[] { campaignId });
             return Sync.Coupons.Single(x => x.Number == number);
+        }
+
+        /// <summary>A campaign message on the bus, as the coupon service sends it.</summary>
+        public void PublishCampaign(SyncEvent @event, MarketingCampaign campaign)
+        {
+            WaitUntil(() => Log.Contains("ConsumerOnRegistered"));
+            using var connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection();
+            using var channel = connection.CreateModel();
+            var properties = channel.CreateBasicProperties();
+            properties.Type = "SyncExternalCommandMarketingCampaignResponse";
+            var message = new SyncExternalCommand<MarketingCampaign> { Event = @event, Entity = campaign }.ToJson();
+            channel.BasicPublish("marketing.events", $"route.id.{Host.GetHostTerminal().DepartmentId}", properties, Encoding.UTF8.GetBytes(message));
         }
 
         public static void WaitUntil(Func<bool> condition, int seconds = 20)

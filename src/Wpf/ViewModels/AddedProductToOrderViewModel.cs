@@ -217,13 +217,15 @@ namespace Plugin.App.Wpf.ViewModels
                                                                                {
                                                                                    _operationService.SubmitChanges(session, _credentials);
                                                                                }
+
+                                                                               _result?.Invoke(result);
                                                                            }
                                                                            catch (Exception ex)
                                                                            {
                                                                                _logger.Error(ex, "[{view}] failed add positions to order {num}", nameof(Apply), _order.Number);
+                                                                               _onError?.Invoke(ex);
                                                                            }
 
-                                                                           _result?.Invoke(result);
                                                                            Close();
                                                                    });
 
@@ -266,7 +268,8 @@ namespace Plugin.App.Wpf.ViewModels
                                                                                                                 await Task.Delay(150);
                                                                                                                 Dispatcher?.Invoke(() =>
                                                                                                                                    {
-                                                                                                                                       positionEntity.SelectedCount--;
+                                                                                                                                       if (positionEntity.SelectedCount > 0)
+                                                                                                                                           positionEntity.SelectedCount--;
                                                                                                                                        if (positionEntity.SelectedCount == 0)
                                                                                                                                        {
                                                                                                                                            positionEntity.IsSelected = false;
@@ -300,10 +303,13 @@ namespace Plugin.App.Wpf.ViewModels
                                                                                                                   },
                                                                                                                   RxApp.MainThreadScheduler);
 
-        public void Dispose() 
-            => Dispatcher?.Invoke(() =>
-                                  {
-                                      PositionList.Clear();
-                                  });
+        public void Dispose()
+        {
+            Dispatcher?.Invoke(() =>
+                               {
+                                   PositionList.Clear();
+                               });
+            _disposables.Dispose();
+        }
     }
 }

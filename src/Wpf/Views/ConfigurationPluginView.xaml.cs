@@ -32,6 +32,9 @@ namespace Plugin.App.Wpf.Views {
             set => ViewModel = (ConfigurationPluginViewModel) value;
         }
 
-        public ConfigurationPluginViewModel ViewModel {get; set;}
+        public ConfigurationPluginViewModel ViewModel {
+            get => (ConfigurationPluginViewModel) GetValue(ViewModelProperty);
+            set => SetValue(ViewModelProperty, value);
+        }
     }
 }
