@@ -26,6 +26,6 @@ namespace Plugin.App.Interfaces
 
         IReadOnlyList<MarketingCampaign> GetMarketingCampaign(IOrder order);
 
-        XElement GetCouponChequeData(IOrder order, Guid[] marketingCampaignId);
+        XElement GetCouponChequeData(IOrder order, Guid[] marketingCampaignIds);
     }
 }

@@ -13,7 +13,7 @@ namespace Plugin.App.Interfaces
 
         void Start();
 
-        string CreateCoupon(IOrder order, Guid[] marketingCampaignId);
+        string CreateCoupon(IOrder order, Guid[] marketingCampaignIds);
 
         void UpdateCoupon(Guid couponId, int usageAmount, string orderNumber);
 

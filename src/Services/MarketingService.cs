@@ -181,7 +181,7 @@ namespace Plugin.App.Services
             // A caller inside another operation context can pass its own operation service;
             // otherwise the injected one is used for both lookup and submit.
             if (os is null) os = _operationService;
-            var noEditMark = new List<string>();
+            var addedProductNames = new List<string>();
             // All positions share one session, so they are submitted together by the single
             // SubmitChanges at the end.
             var session = os.CreateEditSession();
@@ -205,7 +205,7 @@ namespace Plugin.App.Services
                                                            product?.Scale?.DefaultSize);
                     // Every added item is marked with the "refill" comment.
                     session.ChangeOrderItemComment("refill", order, item);
-                    noEditMark.Add(product.Name);
+                    addedProductNames.Add(product.Name);
                 }
                 catch (Exception e)
                 {
@@ -220,7 +220,7 @@ namespace Plugin.App.Services
             // Nothing is submitted when every product was skipped or failed.
             if (session.HasChanges)
                 os.SubmitChanges(session, credentials: _credentials);
-            return noEditMark;
+            return addedProductNames;
         }
 
         /// <summary>
@@ -251,21 +251,20 @@ namespace Plugin.App.Services
                 // Collects the redeem SKUs of every active campaign linked to the coupon. If two
                 // campaigns share a SKU, it appears twice in the list, which only affects the
                 // check below, not the amount sent.
-                var positions = _syncService.MarketingCampaigns.Where(x => coupon.MarketingCampaigns.Keys
-                                                                                  .Select(s => s)
+                var redeemPositions = _syncService.MarketingCampaigns.Where(x => coupon.MarketingCampaigns.Keys
                                                                                   .Contains(x.Id) &&
                                                                            x.IsActive)
-                                            .SelectMany(s => s.RedeemPosition);
+                                            .SelectMany(s => s.RedeemPosition)
+                                            .ToList();
 
-                var marketingCampaigns = positions.ToList();
-                if (!marketingCampaigns.Any())
+                if (!redeemPositions.Any())
                 {
                     throw new EntityNotFoundException(coupon.MarketingCampaignId, typeof(MarketingCampaign));
                 }
 
                 // Usage is reported only if at least one order position key matches a redeem SKU.
                 // For example, if the refill item was removed before this runs, nothing is sent.
-                if (order.GetPositionList().Select(s => s.Key).ToList().Any(marketingCampaigns.Contains))
+                if (order.GetPositionList().Keys.Any(redeemPositions.Contains))
                 {
                     _syncService.UpdateCoupon(coupon.Id, exData.UsageAmount, order.Number.ToString());
                 }
@@ -299,7 +298,7 @@ namespace Plugin.App.Services
                 var coupon = _syncService.Coupons.FirstOrDefault(x => (x.Number.ToLower()).Equals(couponNumber.ToLower())) ??
                              throw new EntityNotFoundException(couponNumber, typeof(Coupon));
                 _logger.Information("[{method}] marked update coupon {@coupon}",
-                                    nameof(UsageCoupon),
+                                    nameof(RefundCoupon),
                                     coupon);
 
                 // Only the campaign in the coupon's MarketingCampaignId is checked, not its
@@ -373,7 +372,6 @@ namespace Plugin.App.Services
                 // Campaigns are taken from the coupon's MarketingCampaigns keys, and only those
                 // still active count.
                 var campaigns = _syncService.MarketingCampaigns.Where(x => coupon.MarketingCampaigns.Keys
-                                                                                  .Select(s => s)
                                                                                   .Contains(x.Id) &&
                                                                            x.IsActive)
                                             .ToList();
@@ -394,7 +392,6 @@ namespace Plugin.App.Services
                     //информативное окно об отсутсвтие блюда в ресторане
                     var notFoundItems = campaigns
                                         .SelectMany(s => s.RedeemPosition)
-                                        .ToList()
                                         .Where(x => !redeemList.Select(s => s.Sku)
                                                                .Contains(x));
                     _viewService.ShowErrorWindow("Dishes with SKU `" + string.Join(";", notFoundItems) +
@@ -485,7 +482,6 @@ namespace Plugin.App.Services
                            : _syncService.MarketingCampaigns
                                          .Where(x => coupon
                                                             .MarketingCampaigns.Keys
-                                                            .Select(s => s)
                                                             .Contains(x.Id) &&
                                                      x.IsActive)
                                          .ToList();
@@ -571,15 +567,15 @@ namespace Plugin.App.Services
         /// Добавление в чек информацию о купоне
         /// </summary>
         /// <param name="order"></param>
-        /// <param name="marketingCampaignId"></param>
+        /// <param name="marketingCampaignIds"></param>
         /// <returns></returns>
-        public XElement GetCouponChequeData(IOrder order, Guid[] marketingCampaignId)
+        public XElement GetCouponChequeData(IOrder order, Guid[] marketingCampaignIds)
         {
             // The result is receipt markup inside a "center" element; the early returns give an
             // empty center, and no coupon is created.
             var element = new XElement("center");
 
-            if (marketingCampaignId == null)
+            if (marketingCampaignIds == null)
             {
                 return element;
             }
@@ -587,7 +583,7 @@ namespace Plugin.App.Services
             // Inactive or unknown ids are dropped for printing; if none remain, no coupon is
             // created.
             var marketingCampaigns = _syncService.MarketingCampaigns
-                                                 .Where(x => marketingCampaignId.Contains(x.Id) &&
+                                                 .Where(x => marketingCampaignIds.Contains(x.Id) &&
                                                              x.IsActive)
                                                  .ToList();
 
@@ -616,7 +612,7 @@ namespace Plugin.App.Services
                                   new XAttribute("size", "normal"),
                                   new XAttribute("correction", "medium"),
                                   new XAttribute("align", "center"),
-                                  $"cpn::{_syncService.CreateCoupon(order, marketingCampaignId)}");
+                                  $"cpn::{_syncService.CreateCoupon(order, marketingCampaignIds)}");
             element.Add(qr);
 
             return element;

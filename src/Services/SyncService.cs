@@ -222,10 +222,10 @@ namespace Plugin.App.Services
             return triggers.Select(trigger => positions.TryGetValue(trigger.Key, out var quantity) ? quantity / trigger.Value : 0).Min();
         }
 
-        public string CreateCoupon(IOrder order, Guid[] marketingCampaignId)
+        public string CreateCoupon(IOrder order, Guid[] marketingCampaignIds)
         {
             // Применяем все акции, если они одновременно указаны в заказе.
-            var campaigns = _marketingCampaignSourceCache.Items.Where(x => marketingCampaignId.Contains(x.Id)).ToImmutableList();
+            var campaigns = _marketingCampaignSourceCache.Items.Where(x => marketingCampaignIds.Contains(x.Id)).ToImmutableList();
             if (!campaigns.Any())
             {
                 return null;
