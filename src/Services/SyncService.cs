@@ -152,12 +152,12 @@ namespace Plugin.App.Services
             }
         }
         
-        private void ErrorQueueCollectionHandle(TimeSpan period)
+        private void StartErrorQueueTimer(TimeSpan period)
         {
             // A restart replaces the timer, so one timer drains the queue.
             _errorQueueTimer.Disposable = Observable
                 .Interval(period)
-                .Subscribe(SendErrorEvent, ex => _logger.WithoutSentry().Error(ex, "[{method}] Send error event stream failed", nameof(ErrorQueueCollectionHandle)));
+                .Subscribe(SendErrorEvent, ex => _logger.WithoutSentry().Error(ex, "[{method}] Send error event stream failed", nameof(StartErrorQueueTimer)));
         }
         
         private void SendErrorEvent(long l)
@@ -270,7 +270,7 @@ namespace Plugin.App.Services
 
             try
             {
-                _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(CreateCoupon), updateCoupon);
+                _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(UpdateCoupon), updateCoupon);
                 var record = _couponService.UseCoupon(updateCoupon).GetAwaiter().GetResult();
                 _couponsSourceCache.AddOrUpdate(record);
             }
@@ -302,7 +302,7 @@ namespace Plugin.App.Services
 
             try
             {
-                _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(CreateCoupon), refundCoupon);
+                _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(RefundCoupon), refundCoupon);
                 var record = _couponService.RefundCoupon(refundCoupon).GetAwaiter().GetResult();
                 _couponsSourceCache.AddOrUpdate(record);
             }
@@ -320,14 +320,14 @@ namespace Plugin.App.Services
             var campaigns = _db.Campaigns.FindAll();
             _marketingCampaignSourceCache.AddOrUpdate(campaigns);
 
-            var qcQueue = _db.Queue.FindAll();
+            var queueItems = _db.Queue.FindAll();
             // Items still waiting from an earlier start are not queued twice.
-            foreach (var item in qcQueue.Where(x => _errorQueue.All(q => q.Id != x.Id)).OrderBy(x => x.CreatedAt))
+            foreach (var item in queueItems.Where(x => _errorQueue.All(q => q.Id != x.Id)).OrderBy(x => x.CreatedAt))
             {
                 _errorQueue.Enqueue(item);
             }
 
-            ErrorQueueCollectionHandle(10.Seconds());
+            StartErrorQueueTimer(10.Seconds());
         }
         
         public void Start()
@@ -338,7 +338,7 @@ namespace Plugin.App.Services
             {
                 Observable.StartAsync(async () =>
                 {
-                    var ts = 30.Seconds();
+                    var retryInterval = 30.Seconds();
                     try
                     {
                         ConnectToMq();
@@ -351,22 +351,22 @@ namespace Plugin.App.Services
 
                     await Policy
                         .Handle<Exception>()
-                        .WaitAndRetryForeverAsync(_ => ts,
+                        .WaitAndRetryForeverAsync(_ => retryInterval,
                             (ex, count, _) => _logger.Warning(ex, "[{r}][{method}] start plugin failed - {ex}", count, nameof(Start), ex.Message))
                         .ExecuteAsync(async () =>
                         {
-                            var cpns = await _couponService.GetCoupons();
-                            if (cpns.Any())
+                            var coupons = await _couponService.GetCoupons();
+                            if (coupons.Any())
                             {
                                 _couponsSourceCache.Clear();
-                                _couponsSourceCache.AddOrUpdate(cpns);
+                                _couponsSourceCache.AddOrUpdate(coupons);
                             }
 
-                            var camps = await _couponService.GetMarketingCampaigns();
-                            if (camps.Any())
+                            var campaigns = await _couponService.GetMarketingCampaigns();
+                            if (campaigns.Any())
                             {
                                 _marketingCampaignSourceCache.Clear();
-                                _marketingCampaignSourceCache.AddOrUpdate(camps);
+                                _marketingCampaignSourceCache.AddOrUpdate(campaigns);
                             }
                         });
                 });
