@@ -76,7 +76,7 @@ namespace Plugin.App.Processors
                 var campaignIdsJson =
                     _dataService.TryGetOrderExternalData("MarketingCampaignExtData", order);
 
-                result.AfterCheque = new List<Resto.Front.Api.Data.Print.Document>(1)
+                result.AfterCheque = new List<Resto.Front.Api.Data.Print.Document>
                 {
                     new Resto.Front.Api.Data.Print.Document()
                     {
@@ -91,7 +91,7 @@ namespace Plugin.App.Processors
             }
             catch (Exception e)
             {
-                _logger.WithoutSentry().Error(e, "[{method}] Cheque operation failed", nameof(BeforeDoCheckActionResult));
+                _logger.WithoutSentry().Error(e, "[{method}] Cheque operation failed", nameof(PaymentHandle));
                 return result;
             }
         }
@@ -118,7 +118,7 @@ namespace Plugin.App.Processors
             }
             catch (Exception e)
             {
-                _logger.WithoutSentry().Error(e, "[{method}] Cheque operation failed", nameof(BeforeDoCheckActionResult));
+                _logger.WithoutSentry().Error(e, "[{method}] Cheque operation failed", nameof(RefundHandle));
                 return result;
             }
         }

@@ -35,7 +35,7 @@ namespace Plugin.App.Services
         {
             var host = _operationService.GetHostRestaurant();
 
-            var devConfig = new PluginConfiguration
+            return new PluginConfiguration
                             {
                                 HostName = "https://refill-service.example",
                                 MessageBusAddress = "refill-service.example",
@@ -46,8 +46,6 @@ namespace Plugin.App.Services
                                 TerminalId = _terminalInfo.TerminalId,
                                 MessageBusLogin = "refill",
                             };
-
-            return devConfig;
         }
     }
 }

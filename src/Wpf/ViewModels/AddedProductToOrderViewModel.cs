@@ -151,7 +151,7 @@ namespace Plugin.App.Wpf.ViewModels
         }
 
         private void CommandThrownExceptionsHandler(Exception ex)
-            => _logger?.Error(ex, "[{view}] failed execute command", nameof(ScanHandlingViewModel));
+            => _logger?.Error(ex, "[{view}] failed execute command", nameof(AddedProductToOrderViewModel));
 
         private IObservable<Unit> Apply() => Observable.StartAsync(async () =>
                                                                    {
@@ -168,8 +168,6 @@ namespace Plugin.App.Wpf.ViewModels
                                                                                                           23,
                                                                                                           59,
                                                                                                           30);
-
-                                                                           var posIdList = _order.GetPositionList();
 
                                                                            var session = _operationService.CreateEditSession();
 
@@ -198,7 +196,7 @@ namespace Plugin.App.Wpf.ViewModels
                                                                                        continue;
                                                                                    }
 
-                                                                                   var newOrderProductItemStub = session.AddOrderProductItem(amount: (Decimal)positionEntity.SelectedCount,
+                                                                                   var newOrderProductItemStub = session.AddOrderProductItem(amount: positionEntity.SelectedCount,
                                                                                                                                              product: productById,
                                                                                                                                              order: _order,
                                                                                                                                              guest: _order.Guests?.FirstOrDefault(),
